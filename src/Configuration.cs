@@ -18,6 +18,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
         public const string VirtualSmartcardConsentScope = "ConsentScope";
         public const string VirtualSmartcardConsentTimeout = "ConsentTimeout";
         public const string VirtualSmartcardDisconnectOnLock = "DisconnectOnLock";
+        public const string VirtualSmartcardRemoteKsp = "RemoteKsp";
 
         public const string VirtualSmartcardMinSyncIntervalMinutes = "MinimumSyncIntervalMinutes";
         public const string VirtualSmartcardMaxSyncIntervalMinutes = "MaximumSyncIntervalMinutes";
@@ -162,6 +163,22 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
             SecurityLoggingBase<CdfModule>.TraceInformation("Configuration::IsVirtualSmartcardDisconnectOnLock [{0}]", result);
 
             return result;
+        }
+
+        /// <summary>
+        /// True when certificates are bound to the remote KSP rather than the CSP. The credential
+        /// services read the same value to allow the JSON-based operations.
+        /// </summary>
+        public static bool IsRemoteKspFeatureToggledOn
+        {
+            get
+            {
+                var result = ReadBool(VirtualSmartcardHive, VirtualSmartcardRemoteKsp, false);
+
+                SecurityLoggingBase<CdfModule>.TraceInformation("Configuration::IsRemoteKspFeatureToggledOn [{0}]", result);
+
+                return result;
+            }
         }
 
         private static bool ReadBool(string hive, string valueName, bool defaultValue)
