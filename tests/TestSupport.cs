@@ -25,7 +25,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent.Tests
     {
         private readonly List<Action> _restore = new List<Action>();
 
-        protected static string TestFile(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
+        public static string TestFile(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
 
         /// <summary>
         /// Sets a value of the virtual smart card policy; null deletes it.
@@ -76,7 +76,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent.Tests
             Address = "localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            Server = new StandInServer(Address, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "user.pfx"));
+            Server = new StandInServer(Address, PolicyTest.TestFile("user.pfx"));
             Server.Start();
         }
 

@@ -179,12 +179,14 @@ namespace Obrotro.Authentication.CredentialServerStandIn
                 { 0x800e, "SHA512" },
             };
 
-            private readonly X509Certificate2 _certificate;
+            private readonly RSA _key;
+            private readonly AsymmetricKeyParameter _bouncyCastleKey;
             private readonly ConcurrentDictionary<string, string> _handles;
 
             public VirtualSmartcardService(X509Certificate2 certificate, ConcurrentDictionary<string, string> handles)
             {
-                _certificate = certificate;
+                _key = certificate.GetRSAPrivateKey();
+                _bouncyCastleKey = DotNetUtilities.GetRsaKeyPair(_key).Private;
                 _handles = handles;
             }
 
@@ -219,7 +221,7 @@ namespace Obrotro.Authentication.CredentialServerStandIn
                     case "PSS":
                         var digest = DigestUtilities.GetDigest(scheme.Hash);
                         var signer = PssSigner.CreateRawSigner(new RsaBlindedEngine(), digest, digest, digest.GetDigestSize(), PssSigner.TrailerImplicit);
-                        signer.Init(true, DotNetUtilities.GetRsaKeyPair(key).Private);
+                        signer.Init(true, _bouncyCastleKey);
                         signer.BlockUpdate(hash, 0, hash.Length);
                         return signer.GenerateSignature();
                     default:
@@ -237,7 +239,7 @@ namespace Obrotro.Authentication.CredentialServerStandIn
                         return key.Decrypt(data, RSAEncryptionPadding.Pkcs1);
                     case "OAEP":
                         var decryptor = new OaepEncoding(new RsaBlindedEngine(), DigestUtilities.GetDigest(scheme.Hash));
-                        decryptor.Init(false, DotNetUtilities.GetRsaKeyPair(key).Private);
+                        decryptor.Init(false, _bouncyCastleKey);
                         return decryptor.ProcessBlock(data, 0, data.Length);
                     default:
                         throw new FaultException("Unsupported decryption padding " + scheme.Padding);
@@ -263,7 +265,7 @@ namespace Obrotro.Authentication.CredentialServerStandIn
                     throw new FaultException("Access denied: the handle was not issued for this certificate");
                 }
 
-                return _certificate.GetRSAPrivateKey();
+                return _key;
             }
         }
     }
