@@ -192,14 +192,17 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent.Tests
                 try
                 {
                     var prompts = Application.OpenForms.OfType<SecurityPrompt>().ToList();
-                    foreach (var prompt in prompts.Where(form => form.Visible && _clicked.Add(form)))
+                    // A dialog stays counted once but is clicked until it closes, since a click that
+                    // comes before the dialog can take focus is dropped.
+                    foreach (var prompt in prompts.Where(form => form.Visible))
                     {
+                        _clicked.Add(prompt);
                         prompt.Invoke((Action)(() => ((Button)prompt.Controls[buttonName]).PerformClick()));
                     }
                 }
                 catch (InvalidOperationException)
                 {
-                    // The form list changed while it was read; read it again.
+                    // The form list changed while it was read, or the dialog closed; look again.
                 }
 
                 Thread.Sleep(50);
