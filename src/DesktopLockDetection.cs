@@ -162,9 +162,11 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
                     // to follow window creation and the window has to outlive the loop.
                     NativeMethods.WTSRegisterSessionNotification(invSource.Handle, NativeMethods.WtsNotifyForThisSession);
 
-                    // Blocks this thread until Application.Exit ends the loop, then leaves the
-                    // using block, which disposes the window.
+                    // Blocks this thread until Application.Exit ends the loop. The registration is
+                    // undone before the using block disposes the window.
                     Application.Run();
+
+                    NativeMethods.WTSUnRegisterSessionNotification(invSource.Handle);
 
                     Logging.TraceInformation("DesktopLockDetection::WindowEventLoop() exiting");
                 }

@@ -129,7 +129,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
                             var vd = (GetSmartcardCertificateMessage)_message;
 
                             // An unknown ProcessSecret throws KeyNotFoundException, which the
-                            // outer catch swallows, so the client gets no reply.
+                            // outer catch logs, and the client gets no reply.
                             CspContexts[vd.ProcessSecret].GetCertificate(_callingProcessId, out var certificate);
                             vd.Certificate = certificate;
                         }
@@ -182,8 +182,9 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
                 _message.Serialize(_stream);
                 _stream.Flush();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logging.TraceError("NamedPipeSession::Process exception [{0}{1}]", ex.Message, ex.StackTrace);
             }
         }
 

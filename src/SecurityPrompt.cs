@@ -131,7 +131,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
 
             Text = ResourceManager.GetString(ResourceFileTitleId, CultureInfo.CurrentCulture) ?? string.Empty;
 
-            // Runs outside the UI thread and calls Activate and BringToFront from there.
+            // Runs outside the UI thread and has the UI thread call Activate and BringToFront.
             BringToFrontThread = new Thread(EnsureAtFront);
             BringToFrontThread.Start();
         }
@@ -262,8 +262,12 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
                         break;
                     }
 
-                    Activate();
-                    this.BringToFront();
+                    // Controls may only be touched on the thread that made them.
+                    BeginInvoke((Action)(() =>
+                    {
+                        Activate();
+                        this.BringToFront();
+                    }));
                 }
             }
             catch (Exception ex)
