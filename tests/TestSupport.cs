@@ -71,6 +71,10 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent.Tests
     {
         public StandInFixture()
         {
+            // SecurityPrompt's first picture path is relative; where it names no file, Mono's first
+            // download ends at once instead of overlapping the second (see MonoImageLoad).
+            Directory.SetCurrentDirectory(Path.GetTempPath());
+
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Address = "localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port;
