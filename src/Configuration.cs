@@ -46,8 +46,8 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
         /// </summary>
         public static void ProcessRawSyncIntervalMinutes(int? rawMin, int? rawMax, out int min, out int max)
         {
-            min = SantizeSyncInterval(rawMin, DefaultMinSyncIntervalMinutes);
-            max = SantizeSyncInterval(rawMax, DefaultMaxSyncIntervalMinutes);
+            min = SanitizeSyncInterval(rawMin, DefaultMinSyncIntervalMinutes);
+            max = SanitizeSyncInterval(rawMax, DefaultMaxSyncIntervalMinutes);
 
             if (min > max)
             {
@@ -68,7 +68,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
         /// Null, zero or negative values take the default, and anything at or above 50 becomes 50.
         /// For example, 0 gives the default and 80 gives 50.
         /// </summary>
-        private static int SantizeSyncInterval(int? value, int defaultValue)
+        private static int SanitizeSyncInterval(int? value, int defaultValue)
         {
             var result = value ?? defaultValue;
             result = result > 0 ? result : defaultValue;
