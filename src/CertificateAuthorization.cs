@@ -94,7 +94,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
             }
 
             // The prompt is shown only when there is no cached, unexpired consent for this key.
-            if ((authorization == null))
+            if (authorization == null)
             {
                 if (consentScope != Configuration.ConsentScope.NoConsentRequired)
                 {

@@ -76,8 +76,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
 
         protected override void SendNoOp(Stream stream)
         {
-            NamedPipeMessage nopMessage = new NopMessage();
-            nopMessage.Serialize(stream);
+            new NopMessage().Serialize(stream);
         }
 
         private static bool IsWin7()

@@ -206,7 +206,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
                 }
 
                 var sid = identity.User;
-                strIdentity = $"CheckCaller() [caller: {identity.Name}, sid: {sid?.ToString()}, impersonationLevel: {identity.ImpersonationLevel.ToString()}]";
+                strIdentity = $"CheckCaller() [caller: {identity.Name}, sid: {sid}, impersonationLevel: {identity.ImpersonationLevel}]";
 
                 // A token at None or Anonymous level gives no usable caller session id, so it is
                 // refused.
@@ -219,7 +219,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
                 var callerSessionId = Utils.GetSessionId(identity);
                 strIdentity += "[Session: " + callerSessionId + "][User Session ID: " + _agentSessionId + "]";
                 // Only a caller in the same terminal session as the agent may go on.
-                fIsSessionsOk = (_agentSessionId == callerSessionId) ? true : false;
+                fIsSessionsOk = _agentSessionId == callerSessionId;
             }
             finally
             {

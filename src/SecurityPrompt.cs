@@ -122,9 +122,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
             {
                 sanitisedApplicationName = sanitisedApplicationName.Substring(0, 120);
             }
-            var resourceManager = new ResourceManager(typeof(SecurityPrompt));
-
-            var message = resourceManager.GetString(ResourceFileId, CultureInfo.CurrentCulture) ?? string.Empty;
+            var message = ResourceManager.GetString(ResourceFileId, CultureInfo.CurrentCulture) ?? string.Empty;
             // The resource string takes {0} for the application name and {1} for the certificate
             // name.
             this.Message.Text = string.Format(message, sanitisedApplicationName, ExtractCertificateName(certificateHash));

@@ -36,7 +36,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
                 // TokenSessionId is a DWORD, so a 4-byte buffer is enough.
                 if (!NativeMethods.GetTokenInformation(identity.Token, NativeMethods.TokenInformationClass.TokenSessionId, ptr, sizeof(int), out returnLength))
                 {
-                    throw new VirtualSmartcardException("Access Denied: " + "[Session: <error retrieving TokenSessionId>]");
+                    throw new VirtualSmartcardException("Access Denied: [Session: <error retrieving TokenSessionId>]");
                 }
 
                 // returnLength now holds the session id, not the byte count.
