@@ -155,8 +155,8 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
 
                 // WindowStyle 0 gives a hidden window that exists only to receive session change
                 // messages.
-                var identifier = new HwndSourceParameters("Obrotro.Authentication.VirtualSmartcard.Agent") { HwndSourceHook = WinProc, WindowStyle = 0 };
-                using (var invSource = new HwndSource(identifier))
+                var parameters = new HwndSourceParameters("Obrotro.Authentication.VirtualSmartcard.Agent") { HwndSourceHook = WinProc, WindowStyle = 0 };
+                using (var invSource = new HwndSource(parameters))
                 {
                     // Notifications are delivered to this window's handle, so the registration has
                     // to follow window creation and the window has to outlive the loop.
@@ -278,21 +278,21 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
                     return false;
                 }
 
-                var wfaiSessAddr = NativeMethods.GetProcAddress(wfapiLib, "WFDisconnectSession");
-                if (wfaiSessAddr == IntPtr.Zero)
+                var disconnectSessionAddress = NativeMethods.GetProcAddress(wfapiLib, "WFDisconnectSession");
+                if (disconnectSessionAddress == IntPtr.Zero)
                 {
                     Logging.TraceError("DesktopLockDetection::DisconnectSession Could not find wfapi.dll::WFDisconnectSession");
                     return false;
                 }
 
-                var wfDisconnectPtr =
+                var disconnectSession =
                     (NativeMethods.WfDisconnectSessionDelegate)
-                    Marshal.GetDelegateForFunctionPointer(wfaiSessAddr,
+                    Marshal.GetDelegateForFunctionPointer(disconnectSessionAddress,
                                                           typeof(NativeMethods.WfDisconnectSessionDelegate));
                 
                 // First argument IntPtr.Zero is passed as the server handle. Only a return of 1
                 // counts as success.
-                var result = wfDisconnectPtr(IntPtr.Zero, sessionId, 0);
+                var result = disconnectSession(IntPtr.Zero, sessionId, 0);
 
                 Logging.TraceInformation("DesktopLockDetection::DisconnectSession WFDisconnectSessionCall returned {0}", result);
                 return result == 1;

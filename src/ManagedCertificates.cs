@@ -115,9 +115,9 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
             Logging.TraceInformation("ManagedCertificates.BindKspKeyToCertificate");
 
             string containerName = ContainerPrefix + certificate.Thumbprint;
-            var cryptoServiceProvider = new CngProvider(ObrotroKsp);
+            var keyStorageProvider = new CngProvider(ObrotroKsp);
 
-            using (CngKey key = CngKey.Open(containerName, cryptoServiceProvider))
+            using (CngKey key = CngKey.Open(containerName, keyStorageProvider))
             {
                 var rsaCng = new RSACng(key);
                 // The returned certificate holds its own reference to the key, so disposing the

@@ -107,69 +107,69 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
                     // messages use that handle to pick the context.
                     case 2:
                         {
-                            var vd = (InitializeSmartcardSessionMessage)_message;
+                            var message = (InitializeSmartcardSessionMessage)_message;
 
                             var cspContext = new CspServer();
-                            cspContext.Initialize(_callingProcessId, _callingProcessName, vd.CertificateThumbprint);
+                            cspContext.Initialize(_callingProcessId, _callingProcessName, message.CertificateThumbprint);
 
                             // Handles grow atomically. After int wraps around, an id already in
                             // use is refused rather than overwritten.
-                            vd.ProcessSecret = Interlocked.Increment(ref _currentHandle);
-                            if (CspContexts.ContainsKey(vd.ProcessSecret))
+                            message.ProcessSecret = Interlocked.Increment(ref _currentHandle);
+                            if (CspContexts.ContainsKey(message.ProcessSecret))
                             {
                                 throw new Exception("NamedPipeSession - no more handles are available");
                             }
 
-                            CspContexts[vd.ProcessSecret] = cspContext;
+                            CspContexts[message.ProcessSecret] = cspContext;
                         }
 
                         break;
                     case 3:
                         {
-                            var vd = (GetSmartcardCertificateMessage)_message;
+                            var message = (GetSmartcardCertificateMessage)_message;
 
                             // An unknown ProcessSecret throws KeyNotFoundException, which the
                             // outer catch logs, and the client gets no reply.
-                            CspContexts[vd.ProcessSecret].GetCertificate(_callingProcessId, out var certificate);
-                            vd.Certificate = certificate;
+                            CspContexts[message.ProcessSecret].GetCertificate(_callingProcessId, out var certificate);
+                            message.Certificate = certificate;
                         }
 
                         break;
                     case 5:
                         {
-                            var vd = (PerformSmartcardDecryptMessage)_message;
+                            var message = (PerformSmartcardDecryptMessage)_message;
 
-                            CspContexts[vd.ProcessSecret].PerformCertificateDecrypt(_callingProcessId, vd.EncryptedData, vd.PaddingType, vd.KeyAlgorithm, out var decryptedBlock);
-                            vd.DecryptedBlock = decryptedBlock;
+                            CspContexts[message.ProcessSecret].PerformCertificateDecrypt(_callingProcessId, message.EncryptedData, message.PaddingType, message.KeyAlgorithm, out var decryptedBlock);
+                            message.DecryptedBlock = decryptedBlock;
                         }
 
                         break;
                         case 4:
                     {
-                        var vd = (PerformSmartcardSignMessage)_message;
+                        var message = (PerformSmartcardSignMessage)_message;
 
-                        CspContexts[vd.ProcessSecret].PerformCertificateHash(_callingProcessId, vd.HashToSign, vd.HashType, out var signedData);
-                        vd.SignedData = signedData;
+                        CspContexts[message.ProcessSecret].PerformCertificateHash(_callingProcessId, message.HashToSign, message.HashType, out var signedData);
+                        message.SignedData = signedData;
                     }
                         break;
                         case 7:
                         {
-                            var vd = (PerformSmartcardDecrypt2Message) _message;
+                            var message = (PerformSmartcardDecrypt2Message) _message;
 
-                            CspContexts[vd.ProcessSecret]
-                            .PerformCertificateDecrypt2(_callingProcessId, vd.EncryptedData, vd.JsonParams,
+                            CspContexts[message.ProcessSecret]
+                            .PerformCertificateDecrypt2(_callingProcessId, message.EncryptedData, message.JsonParams,
                                 out var decryptedBlock);
-                            vd.DecryptedBlock = decryptedBlock;
+                            message.DecryptedBlock = decryptedBlock;
                         }
                             break;
                         case 6:
                         {
-                            var vd = (PerformSmartcardSign2Message) _message;
+                            var message = (PerformSmartcardSign2Message) _message;
 
-                            CspContexts[vd.ProcessSecret]
-                            .PerformCertificateHash2(_callingProcessId, vd.HashToSign, vd.JsonParams,
+                            CspContexts[message.ProcessSecret]
+                            .PerformCertificateHash2(_callingProcessId, message.HashToSign, message.JsonParams,
                                 out var signedData);
-                            vd.SignedData = signedData;
+                            message.SignedData = signedData;
                         }
                             break;
                     default:

@@ -26,7 +26,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
 
         private const string ResourceFileTitleId = "SecurityTitle";
 
-        private const string ResourceFileId = "SecurityMessage";
+        private const string ResourceFileMessageId = "SecurityMessage";
         #endregion
 
         private static readonly ResourceManager ResourceManager = new ResourceManager(typeof(SecurityPrompt));
@@ -122,7 +122,7 @@ namespace Obrotro.Authentication.VirtualSmartcard.Agent
             {
                 sanitisedApplicationName = sanitisedApplicationName.Substring(0, 120);
             }
-            var message = ResourceManager.GetString(ResourceFileId, CultureInfo.CurrentCulture) ?? string.Empty;
+            var message = ResourceManager.GetString(ResourceFileMessageId, CultureInfo.CurrentCulture) ?? string.Empty;
             // The resource string takes {0} for the application name and {1} for the certificate
             // name.
             this.Message.Text = string.Format(message, sanitisedApplicationName, ExtractCertificateName(certificateHash));
